@@ -8,7 +8,7 @@ namespace DorteLor {
  /// </summary>
  public sealed class StartupManager {
   readonly string executable; readonly string directory; readonly string startupDirectory; readonly string backupDirectory;
-  public StartupManager(string path) : this(path, Environment.GetFolderPath(Environment.SpecialFolder.Startup)) {}
+  public StartupManager(string path) : this(path, Program.StartupDirectory) {}
   public StartupManager(string path,string startup) : this(path, startup, Path.GetDirectoryName(Path.GetFullPath(path))) {}
   /// <summary>
   /// The backup folder receives disabled shortcuts instead of their being deleted.
@@ -23,7 +23,7 @@ namespace DorteLor {
   string ReadTarget() {
    object shell=null, link=null;
    try {
-    shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+    shell=new WshShell();
     link=shell.GetType().InvokeMember("CreateShortcut",System.Reflection.BindingFlags.InvokeMethod,null,shell,new object[]{ShortcutPath});
     return (string)link.GetType().InvokeMember("TargetPath",System.Reflection.BindingFlags.GetProperty,null,link,null);
    } finally { Release(link); Release(shell); }
@@ -39,7 +39,7 @@ namespace DorteLor {
    if(enabled) {
     Directory.CreateDirectory(startupDirectory); object shell=null, link=null;
     try {
-     shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+     shell=new WshShell();
      link=shell.GetType().InvokeMember("CreateShortcut",System.Reflection.BindingFlags.InvokeMethod,null,shell,new object[]{ShortcutPath});
      Type t=link.GetType(); t.InvokeMember("TargetPath",System.Reflection.BindingFlags.SetProperty,null,link,new object[]{executable});
      t.InvokeMember("Arguments",System.Reflection.BindingFlags.SetProperty,null,link,new object[]{"--login"});

@@ -22,11 +22,19 @@ namespace DorteLor {
   /// Names are suffixed with the user's SID so each user gets a separate instance; "Local\" scopes
   /// them to the session.
   /// </summary>
-  public static string Identity { get { return "Local\\EVDERIA.VolumeLock.Portable."+WindowsIdentity.GetCurrent().User.Value; } }
+  public static string Identity { get { return "Local\\EVDERIA.VolumeLock.Portable."+UserSuffix; } }
+  /// <summary>
+  /// The user's SID; Mono has no SID to give, so the user name stands in there.
+  /// </summary>
+  static string UserSuffix { get { try { return WindowsIdentity.GetCurrent().User.Value; } catch(NotImplementedException) { return Environment.UserName; } } }
+  /// <summary>
+  /// The Startup folder, or the autostart folder under ApplicationData where the system has none.
+  /// </summary>
+  internal static string StartupDirectory { get { string folder=Environment.GetFolderPath(Environment.SpecialFolder.Startup); return folder.Length>0 ? folder : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"autostart"); } }
   public static string DataDirectory { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"LANROBEX","VolumeLock"); } }
   public static bool IsLegacyRunning() {
    try {
-    using(Mutex.OpenExisting("Local\\EVDERIA.XuanJing.Volume32."+WindowsIdentity.GetCurrent().User.Value)) return true;
+    using(Mutex.OpenExisting("Local\\EVDERIA.XuanJing.Volume32."+UserSuffix)) return true;
    } catch(WaitHandleCannotBeOpenedException) {
     return false;
    } catch(UnauthorizedAccessException) {
@@ -91,7 +99,7 @@ namespace DorteLor {
       Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
       using(var show=new EventWaitHandle(false,EventResetMode.AutoReset,applicationName+".Show"))
       using(var stop=new EventWaitHandle(false,EventResetMode.AutoReset,applicationName+".Stop"))
-      using(var host=new AppHost(directory,preview,new AudioBackend(),new StartupManager(Application.ExecutablePath,Environment.GetFolderPath(Environment.SpecialFolder.Startup),directory),IsLegacyRunning))
+      using(var host=new AppHost(directory,preview,new AudioBackend(),new StartupManager(Application.ExecutablePath,StartupDirectory,directory),IsLegacyRunning))
       using(var form=new MainForm(host))
       using(var timer=new System.Windows.Forms.Timer{Interval=200}) {
        // The 200 ms timer polls the named events on the UI thread; stop wins over show when both

@@ -75,7 +75,6 @@ namespace DorteLor
                 {
                     if (endpoint == null) endpoint = backend.Open(endpointId, Wake);
                     if (endpoint == null) throw new InvalidOperationException("原设备未连接，无法恢复原音量。");
-                    if (!original.HasValue) throw new InvalidOperationException("没有可恢复的原音量。");
                     endpoint.Volume = original.Value;
                     current = endpoint.Volume; muted = endpoint.Muted;
                     original = null; sessionId = null;

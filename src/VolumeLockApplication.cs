@@ -45,7 +45,9 @@ namespace DorteLor {
    try {
     string directory=DataDirectory;
     if(args.Length==1&&args[0]=="--list") {
-     Console.OutputEncoding=Encoding.UTF8;
+     // UTF-8 without a byte order mark, written to standard output itself: a windowed exe has no
+     // console whose code page could be set.
+     Console.SetOut(new StreamWriter(Console.OpenStandardOutput(),new UTF8Encoding(false)){AutoFlush=true});
      // Enumeration runs on a worker thread instead of the STA main thread.
      var devices=Task.Factory.StartNew(()=>new AudioBackend().EnumerateOutputs()).Result;
      Console.WriteLine(new JavaScriptSerializer().Serialize(devices));

@@ -24,7 +24,12 @@ namespace DorteLor.Tests
             List<DeviceInfo> devices;
             using (Process list = Process.Start(start))
             {
-                devices = new JavaScriptSerializer().Deserialize<List<DeviceInfo>>(list.StandardOutput.ReadToEnd().Trim('\uFEFF', '\r', '\n'));
+                // Plain UTF-8 JSON, read as bytes: no byte order mark before the opening bracket.
+                MemoryStream bytes = new MemoryStream();
+                list.StandardOutput.BaseStream.CopyTo(bytes);
+                string output = Encoding.UTF8.GetString(bytes.ToArray());
+                Assert.StartsWith("[", output);
+                devices = new JavaScriptSerializer().Deserialize<List<DeviceInfo>>(output);
                 list.WaitForExit();
                 Assert.Equal(0, list.ExitCode);
             }

@@ -20,7 +20,7 @@ namespace DorteLor.Tests
         {
             WriteEndpoints(0.6, speakersActive: false);
             ProcessStartInfo start = new ProcessStartInfo(typeof(Program).Assembly.Location, "--list")
-            { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
+            { UseShellExecute = false, RedirectStandardOutput = true };
             List<DeviceInfo> devices;
             using (Process list = Process.Start(start))
             {

@@ -11,7 +11,7 @@ namespace DorteLor {
         private readonly Action openOfficialSite;
         private readonly LinkLabel contactLink = new LinkLabel();
         private readonly ComboBox deviceCombo = new DevicePicker();
-        private readonly NumericUpDown targetInput = new VolumeNumberBox();
+        private readonly VolumeNumberBox targetInput = new VolumeNumberBox();
         private readonly VolumeSlider targetSlider = new VolumeSlider();
         private readonly CheckBox loginStartupCheck = new CheckBox();
         private readonly CheckBox startHiddenCheck = new CheckBox();
@@ -36,7 +36,7 @@ namespace DorteLor {
         private readonly ToolStripMenuItem trayRestore = new ToolStripMenuItem("取消并恢复原音量");
         private readonly ToolStripMenuItem trayContact = new ToolStripMenuItem("联系我们");
         private readonly Button refreshButton;
-        private readonly Button applyButton;
+        private readonly ActionButton applyButton;
         private readonly Button savePreferencesButton;
         private Control currentMetric, targetMetric, metricGroup;
         private readonly Panel informationLane;
@@ -271,7 +271,7 @@ namespace DorteLor {
             targetActions.Margin = new Padding(0);
             targetActions.TabIndex = 1;
             targetInput.Minimum = 0; targetInput.Maximum = 100; targetInput.DecimalPlaces = 0; targetInput.Increment = 1;
-            ((VolumeNumberBox)targetInput).HeroAppearance = true;
+            targetInput.HeroAppearance = true;
             targetInput.Font = new Font(Theme.Number.FontFamily, 34F, FontStyle.Bold, GraphicsUnit.Point); fittedFonts.Add(targetInput.Font); targetInput.ForeColor = Theme.Purple;
             targetInput.Width = 160; targetInput.TextAlign = HorizontalAlignment.Center; targetInput.Margin = new Padding(0, 0, 0, 2); targetInput.Anchor = AnchorStyles.None;
             targetInput.TabIndex = 0; targetInput.AccessibleName = "目标音量，0 到 100";
@@ -540,10 +540,7 @@ namespace DorteLor {
                     targetInput.Focus();
                     return;
                 }
-                VolumeNumberBox box = targetInput as VolumeNumberBox;
-                if (box != null) {
-                    box.CommitEdit();
-                }
+                targetInput.CommitEdit();
                 target = decimal.ToInt32(targetInput.Value);
                 // A copied device is handed to the host, so a later device refresh cannot change
                 // what was submitted.
@@ -975,7 +972,7 @@ namespace DorteLor {
             primaryIsRestore = same && currentStatus.CanRestore && !retriableFault;
             bool restoreAvailable = currentStatus.CanRestore && !same;
             applyButton.Text = pendingOperation == "restore" ? "正在恢复…" : (pendingOperation == "apply" ? "正在应用…" : (retriableFault ? "重试锁定" : (primaryIsRestore ? "取消并恢复" : (locked && !previewMode ? "已锁定" : (restoreAvailable ? "应用新设置" : "应用并锁定")))));
-            ((ActionButton)applyButton).SecondaryAction = primaryIsRestore || pendingOperation == "restore"; ((ActionButton)applyButton).CoralAction = primaryIsRestore || pendingOperation == "restore";
+            applyButton.SecondaryAction = primaryIsRestore || pendingOperation == "restore"; applyButton.CoralAction = primaryIsRestore || pendingOperation == "restore";
             applyButton.Enabled = !actionRunning && !primaryCoolingDown && !localPending && snapshotAvailable && !previewMode && (primaryIsRestore ? currentStatus.CanRestore : (hasDevice && !locked && !legacyRunning));
             applyButton.AccessibleName = primaryIsRestore ? "取消锁定并恢复原音量" : (retriableFault ? "重试所选输出音量锁定" : "应用并锁定所选输出音量");
             applyButton.AccessibleDescription = pendingOperation != null ? "已提交，等待实际状态确认；请勿重复操作。" : (previewMode ? "预览模式不控制实际音量。" : (primaryIsRestore ? "取消当前会话并恢复开始锁定前的原音量，静音不变。" : (retriableFault ? "对当前设备和目标重新尝试锁定；本次原音量仍保留，可从托盘取消并恢复。" : (locked ? "当前设备和目标已经锁定；修改设备或音量草稿后可重新应用。" : "应用当前选定设备和目标草稿；托盘仍可单独取消恢复当前会话，不采用新草稿。"))));

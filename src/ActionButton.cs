@@ -85,8 +85,7 @@ namespace DorteLor
             // Measured on an unbounded single line so long captions widen the button instead of
             // wrapping; the extra 6 and 4 pixels leave room for the rounded border.
             Size measured = TextRenderer.MeasureText(Text ?? string.Empty, Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.SingleLine);
-            Size minimum = MinimumSize;
-            return new Size(Math.Max(minimum.Width, measured.Width + Padding.Horizontal + 6), Math.Max(MinimumSize.Height, measured.Height + Padding.Vertical + 4));
+            return new Size(Math.Max(MinimumSize.Width, measured.Width + Padding.Horizontal + 6), Math.Max(MinimumSize.Height, measured.Height + Padding.Vertical + 4));
         }
 
         internal struct Palette

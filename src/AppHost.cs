@@ -120,7 +120,7 @@ namespace DorteLor
         /// Each subscriber is invoked separately and its exceptions swallowed, so one failing
         /// handler cannot stop the others or crash a timer or pool thread.
         /// </summary>
-        private void Notify() { Action action = Changed; if (action != null) foreach (Delegate subscriber in action.GetInvocationList()) { Action single = (Action)subscriber; try { single(); } catch { } } }
+        private void Notify() { Action action = Changed; if (action != null) foreach (Action subscriber in action.GetInvocationList()) { try { subscriber(); } catch { } } }
         /// <summary>
         /// Readers get copies, so callers cannot change shared state without the lock.
         /// </summary>

@@ -207,7 +207,7 @@ namespace DorteLor {
             card.Name = "targetCard"; card.Dock = DockStyle.Fill; card.Padding = new Padding(14, 6, 14, 6); card.Margin = new Padding(0, 0, 0, 6);
             TableLayoutPanel body = Table(1);
             body.Dock = DockStyle.Top; body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-            Label deviceLabel = Theme.Label("选择输出设备", true); deviceLabel.Font = Theme.Ui; deviceLabel.Text = "输出设备";
+            Label deviceLabel = Theme.Label("输出设备");
             deviceLabel.Name = "deviceLabel";
             deviceLabel.Anchor = AnchorStyles.Left; deviceLabel.Margin = new Padding(0, 0, 8, 0);
             TableLayoutPanel deviceRow = Table(3);

@@ -1013,7 +1013,7 @@ namespace DorteLor {
         /// <summary>
         /// Pause and resume toggle from the host's enabled flag. Resume re-applies the saved
         /// endpoint and target, never the unapplied draft. It only does so when the saved settings
-        /// were enabled. Otherwise Pause is called, which the host presumably toggles.
+        /// were enabled. Otherwise Pause is called, which the host toggles.
         /// </summary>
         private void TogglePause() {
             AppSettings settings;
